@@ -1,0 +1,13 @@
+/*
+ * Describes a sale whose product lines Consume turns, through stored recipes, into ingredient
+ * deductions.
+ */
+namespace Platform.Modules.Inventory;
+
+public sealed record ConsumeRequest(
+    Guid TenantId,
+    Guid BranchId,
+    Guid WarehouseId,
+    Guid OrderId,
+    IReadOnlyList<(Guid ProductId, decimal Quantity)> Lines,
+    Platform.Shared.Contracts.IdempotencyKey IdempotencyKey) : Platform.Shared.Contracts.IIdempotentRequest;
