@@ -23,7 +23,8 @@ Console.WriteLine($"6. adjusted {adjusted.Kind} {adjusted.Quantity}");
 var sold = inventory.Consume(new(tenant, branch, main.Id, Guid.NewGuid(), [(cake, 3m)], new("sale-1")));
 Console.WriteLine($"7. consumed: {string.Join(", ", sold.Select(x => x.Quantity))}");
 Console.WriteLine($"8. flour in Main: {inventory.Balance(tenant, branch, main.Id, flour)}, in Store: {inventory.Balance(tenant, branch, store.Id, flour)}");
-Console.WriteLine($"9. movements: {inventory.Movements.Count}, last at {inventory.Movements[^1].OccurredAt:O}");
+var log = inventory.Movements(tenant, branch);
+Console.WriteLine($"9. movements: {log.Count}, last at {log[^1].OccurredAt:O}");
 try { inventory.Warehouses(Guid.NewGuid(), branch); }
 catch (UnauthorizedAccessException e) { Console.WriteLine($"refused: {e.Message}"); }
 try { inventory.Append(new(tenant, branch, main.Id, flour, 0, StockMovementKind.Waste, Guid.NewGuid(), new("waste-1"))); }

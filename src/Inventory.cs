@@ -44,7 +44,10 @@ public sealed class InventoryService(IInventoryAuthorization authorization, IClo
     /// case-sensitive.
     /// </summary>
     readonly Dictionary<string, object> _idempotent = new(StringComparer.Ordinal);
-    public IReadOnlyList<StockMovementDto> Movements => _movements.AsReadOnly();
+    public IReadOnlyList<StockMovementDto> Movements(Guid tenantId, Guid branchId)
+    {
+        Authorize(tenantId, branchId); return _movements.Where(x => x.TenantId == tenantId && x.BranchId == branchId).ToArray();
+    }
 
     public WarehouseDto CreateWarehouse(CreateWarehouseRequest request)
     {

@@ -48,7 +48,7 @@ public sealed class InventoryServiceTests
         var main = Warehouse("main");
         var waste = _inventory.Append(new(Tenant, Branch, main.Id, Flour, -2, StockMovementKind.Waste, Guid.NewGuid(), new("w")));
         Assert.Equal((StockMovementKind.Waste, -2m), (waste.Kind, waste.Quantity));
-        Assert.Equal(waste, _inventory.Movements.Single());
+        Assert.Equal(waste, _inventory.Movements(Tenant, Branch).Single());
     }
 
     [Fact]
@@ -75,7 +75,7 @@ public sealed class InventoryServiceTests
         var from = Warehouse("from");
         Assert.Throws<ArgumentException>(() => _inventory.Transfer(new(Tenant, Branch, from.Id, from.Id, Flour, 0, Guid.NewGuid(), new("t0"))));
         Assert.Throws<KeyNotFoundException>(() => _inventory.Transfer(new(Tenant, Branch, from.Id, Guid.NewGuid(), Flour, 1, Guid.NewGuid(), new("t"))));
-        Assert.Empty(_inventory.Movements);
+        Assert.Empty(_inventory.Movements(Tenant, Branch));
     }
 
     [Fact]
@@ -110,13 +110,15 @@ public sealed class InventoryServiceTests
     }
 
     [Fact]
-    public void Movements_AreStampedByTheInjectedClock()
+    public void Movements_ListOnlyThatScope_StampedByTheInjectedClock()
     {
         var at = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
-        var inventory = new InventoryService(new Allow((Tenant, Branch)), new FixedClock(at));
+        var inventory = new InventoryService(new Allow((Tenant, Branch), (Tenant, OtherBranch)), new FixedClock(at));
         var main = inventory.CreateWarehouse(new(Tenant, Branch, "main", new("w")));
+        var other = inventory.CreateWarehouse(new(Tenant, OtherBranch, "other", new("w")));
         inventory.Append(Purchase(main.Id, 1, "p"));
-        Assert.Equal(at, inventory.Movements.Single().OccurredAt);
+        inventory.Append(Purchase(other.Id, 2, "p", OtherBranch));
+        Assert.Equal(at, inventory.Movements(Tenant, Branch).Single().OccurredAt);
     }
 
     [Fact]
@@ -126,6 +128,7 @@ public sealed class InventoryServiceTests
         Assert.Throws<UnauthorizedAccessException>(() => _inventory.Warehouses(stranger, Branch));
         Assert.Throws<UnauthorizedAccessException>(() => _inventory.CreateWarehouse(new(stranger, Branch, "x", new("k"))));
         Assert.Throws<UnauthorizedAccessException>(() => _inventory.SetRecipe(stranger, Branch, new(Cake, [new(Flour, 1)])));
+        Assert.Throws<UnauthorizedAccessException>(() => _inventory.Movements(stranger, Branch));
         Assert.Empty(_inventory.Warehouses(Tenant, Branch));
     }
 
@@ -143,7 +146,7 @@ public sealed class InventoryServiceTests
         var main = Warehouse("main");
         var first = _inventory.Append(Purchase(main.Id, 5, "p"));
         Assert.Same(first, _inventory.Append(Purchase(main.Id, 9, "p")));
-        Assert.Single(_inventory.Movements);
+        Assert.Single(_inventory.Movements(Tenant, Branch));
         Assert.Same(main, _inventory.CreateWarehouse(new(Tenant, Branch, "again", new("main"))));
         Assert.Single(_inventory.Warehouses(Tenant, Branch));
     }
