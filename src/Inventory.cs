@@ -7,7 +7,6 @@
  * not stored but summed from the movements each time they are asked for.
  */
 using Platform.Shared.Contracts;
-using System.Collections.Concurrent;
 
 namespace Platform.Modules.Inventory;
 
