@@ -2,6 +2,8 @@
  * Describes a sale whose product lines Consume turns, through stored recipes, into ingredient
  * deductions.
  */
+using Platform.Shared.Contracts;
+
 namespace Platform.Modules.Inventory;
 
 public sealed record ConsumeRequest(
@@ -10,4 +12,4 @@ public sealed record ConsumeRequest(
     Guid WarehouseId,
     Guid OrderId,
     IReadOnlyList<(Guid ProductId, decimal Quantity)> Lines,
-    Platform.Shared.Contracts.IdempotencyKey IdempotencyKey) : Platform.Shared.Contracts.IIdempotentRequest;
+    IdempotencyKey IdempotencyKey) : IIdempotentRequest;
